@@ -24,6 +24,7 @@ using System.Security;
 using LicenseKeyManager;
 using SerialPortSender.Models;
 using System.Runtime.Serialization.Formatters.Binary;
+using LicenseManager = LicenseKeyManager.LicenseManager;
 
 namespace SerialPortFileTransfer
 {
