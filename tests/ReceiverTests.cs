@@ -36,7 +36,7 @@ namespace SerialPortReceiver.Tests
 
         public void Dispose()
         {
-            Call(service, "OnStop", new object[] { });
+            Call(service, "OnStop");
             Directory.Delete(folder, true);
         }
 
