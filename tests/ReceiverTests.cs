@@ -23,6 +23,7 @@ namespace SerialPortReceiver.Tests
         static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         static readonly string LogFile = Path.Combine(Bin, "LogFile.txt");
         static readonly string ErrorLog = Path.Combine(Bin, "Logs", "ErrorLog.txt");
+        static readonly string Licence = Path.Combine(Bin, "Serial Com File Transporter - Receiver.lic");
         readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         readonly SerialPortReceiverService service = new SerialPortReceiverService();
 
@@ -71,7 +72,7 @@ namespace SerialPortReceiver.Tests
         [Fact]
         public void MainWithoutLicenceLogsTheRefusal()
         {
-            File.Delete(Path.Combine(Bin, "Serial Com File Transporter - Receiver.lic"));
+            File.Delete(Licence);
             Call(typeof(Program), "Main");
             Assert.Contains("Licence file is missing", Read(ErrorLog));
         }
@@ -114,7 +115,7 @@ namespace SerialPortReceiver.Tests
         [Fact]
         public void LicenceRecheckLogsTheRefusal()
         {
-            File.Delete(Path.Combine(Bin, "Serial Com File Transporter - Receiver.lic"));
+            File.Delete(Licence);
             try
             {
                 Call(service, "tmrStartTimer_Elapsed", null, null);
@@ -132,13 +133,13 @@ namespace SerialPortReceiver.Tests
             File.WriteAllText(Path.Combine(Bin, "Logs", "old", "a.txt"), "a");
             File.WriteAllText(ErrorLog, "e");
             File.WriteAllText(LogFile, "l");
-            File.WriteAllText(Path.Combine(Bin, "Serial Com File Transporter - Receiver.lic"), "x");
+            File.WriteAllText(Licence, "x");
             ReceiverInstaller installer = new ReceiverInstaller();
             Call(installer, "OnBeforeUninstall", new Hashtable());
             Call(installer, "OnAfterUninstall", new Hashtable());
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(Bin, "Logs")));
             Assert.False(File.Exists(LogFile));
-            Assert.False(File.Exists(Path.Combine(Bin, "Serial Com File Transporter - Receiver.lic")));
+            Assert.False(File.Exists(Licence));
             Assert.False(File.Exists(Path.Combine(Bin, "ConfigurationDetails.xml")));
             Assert.True(File.Exists(Path.Combine(Bin, "SerialPortReceiver.exe")));
         }
