@@ -171,7 +171,7 @@ namespace SerialPortFileTransfer
                 System.Diagnostics.Process process = new System.Diagnostics.Process();
                 process.StartInfo.WorkingDirectory = appLocation;
                 process.StartInfo.FileName = strProgramLocation;
-                process.StartInfo.Arguments = " /SERVICE \"elnovel Serial Com File Transporter - Receiver\" /Grant=Everyone=TOP";
+                process.StartInfo.Arguments = " /SERVICE \"elnovel Serial Com File Transporter - Receiver\" /Grant=Everyone=R";
                 process.StartInfo.UseShellExecute = false;
                 process.Start();
 
@@ -191,7 +191,7 @@ namespace SerialPortFileTransfer
                 NTAccount acc = new NTAccount("Everyone");
 
                 FileSystemAccessRule EveryonefullFileFromDisk = new FileSystemAccessRule(
-                        acc, FileSystemRights.FullControl,
+                        acc, FileSystemRights.ReadAndExecute,
                         AccessControlType.Allow);
 
                 for (int i = 0; i < path.Length; i++)
