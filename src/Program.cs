@@ -399,6 +399,7 @@ namespace SerialPortFileTransfer
                         this.tmrChecker.Elapsed -= new System.Timers.ElapsedEventHandler(this.tmrChecker_Elapsed);
                         this.tmrChecker.Elapsed += new System.Timers.ElapsedEventHandler(this.tmrChecker_Elapsed);
                         tmrChecker.Start();
+                        this.serialPort.Dispose();
                         this.serialPort = new System.IO.Ports.SerialPort();
                         this.serialPort.Close();
                         this.serialPort.PortName = strComPort;
@@ -469,7 +470,8 @@ namespace SerialPortFileTransfer
             try
             {
                  if(isActive==true)
-                  SaveFileToLocation();
+                  lock (objlstFileCollection)
+                   SaveFileToLocation();
                
             }
              catch (Exception ex)
@@ -487,7 +489,8 @@ namespace SerialPortFileTransfer
                     Thread.Sleep(iSleepTime);
                     serialPort.Read(data1, 0, data1.Length);
 
-                    if (data1.Length == 2)
+                    // a 2-byte read is the end marker only once the collected BinaryFormatter stream is whole (its last record, MessageEnd, is 0x0B)
+                    if (data1.Length == 2 && objlstFileCollection.Count > 0 && objlstFileCollection[objlstFileCollection.Count - 1] == 0x0B)
                     {
                         Byte[] data = objlstFileCollection.ToArray();
                         WriteMethod(data);
