@@ -99,7 +99,7 @@ namespace SerialPortFileTransfer
         {
             try
             {
-                string appLocation = Assembly.GetExecutingAssembly().Location.ToString();
+                string appLocation = Assembly.GetExecutingAssembly().Location;
                 appLocation = System.IO.Path.GetDirectoryName(appLocation);
                 DeleteDirectoryandFiles(appLocation + @"\Logs");
                 DeleteFile(appLocation + @"\LogFile.txt");
@@ -158,7 +158,7 @@ namespace SerialPortFileTransfer
         }
         public override void Install(IDictionary stateSaver)
         {
-            string appLocation = Assembly.GetExecutingAssembly().Location.ToString(); appLocation = System.IO.Path.GetDirectoryName(appLocation);
+            string appLocation = Assembly.GetExecutingAssembly().Location; appLocation = System.IO.Path.GetDirectoryName(appLocation);
             
             AddEveryoneSecurity(appLocation);
             string strLogFileLocation =System.IO.Path.Combine(appLocation, "Logs");
@@ -403,7 +403,7 @@ namespace SerialPortFileTransfer
                         this.serialPort = new System.IO.Ports.SerialPort();
                         this.serialPort.Close();
                         this.serialPort.PortName = strComPort;
-                        WriteLog("Opening COM port - " + this.serialPort.PortName.ToString());
+                        WriteLog("Opening COM port - " + this.serialPort.PortName);
                         this.serialPort.BaudRate = 115200;
                         WriteLog("BaudRate - " + this.serialPort.BaudRate.ToString());
                         this.serialPort.Parity = System.IO.Ports.Parity.None;
@@ -457,10 +457,9 @@ namespace SerialPortFileTransfer
         }
         private bool CheckPortExistOrNot()
         {
-            string[] array1 = SerialPort.GetPortNames();
-            foreach (string s in array1)
+            foreach (string s in SerialPort.GetPortNames())
             {
-                if (s.ToString().ToLower() == strComPort.ToLower())
+                if (s.ToLower() == strComPort.ToLower())
                     return true;                
             }
             return false;
@@ -492,8 +491,7 @@ namespace SerialPortFileTransfer
                     // a 2-byte read is the end marker only once the collected BinaryFormatter stream is whole (its last record, MessageEnd, is 0x0B)
                     if (data1.Length == 2 && objlstFileCollection.Count > 0 && objlstFileCollection[objlstFileCollection.Count - 1] == 0x0B)
                     {
-                        Byte[] data = objlstFileCollection.ToArray();
-                        WriteMethod(data);
+                        WriteMethod(objlstFileCollection.ToArray());
                         objlstFileCollection.Clear();
                     }
                     else
@@ -569,8 +567,7 @@ namespace SerialPortFileTransfer
                 memStream.Write(arrBytes, 0, arrBytes.Length);
                 memStream.Seek(0, SeekOrigin.Begin);
                 memStream.Position = 0;
-                object obj = (object)binForm.Deserialize(memStream);
-                return obj;
+                return binForm.Deserialize(memStream);
             }
             catch (Exception ex)
             {
