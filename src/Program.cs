@@ -82,7 +82,7 @@ namespace SerialPortFileTransfer
                 Log.SaveLog(e.Message, "OnBeforeUninstall", Log.LogMessageType.Error);
             }
         }
-        private void SenderInstaller_BeforeUninstall(object sender, InstallEventArgs e)
+        private void ReceiverInstaller_BeforeUninstall(object sender, InstallEventArgs e)
         {
             try
             {
@@ -91,7 +91,7 @@ namespace SerialPortFileTransfer
             }
             catch (Exception ex)
             {
-                Log.SaveLog(ex.Message, "SenderInstaller_BeforeUninstall", Log.LogMessageType.Error);
+                Log.SaveLog(ex.Message, "ReceiverInstaller_BeforeUninstall", Log.LogMessageType.Error);
             }
         }
 
@@ -190,7 +190,7 @@ namespace SerialPortFileTransfer
             {
                 NTAccount acc = new NTAccount("Everyone");
 
-                FileSystemAccessRule EveryonefullFileFromDisk = new FileSystemAccessRule(
+                FileSystemAccessRule EveryoneReadAndExecute = new FileSystemAccessRule(
                         acc, FileSystemRights.ReadAndExecute,
                         AccessControlType.Allow);
 
@@ -201,7 +201,7 @@ namespace SerialPortFileTransfer
                     {
 
                         DirectorySecurity ds = dirInfo.GetAccessControl();
-                        ds.AddAccessRule(EveryonefullFileFromDisk);
+                        ds.AddAccessRule(EveryoneReadAndExecute);
                         dirInfo.SetAccessControl(ds);
                         dirInfo.Refresh();
                     }
@@ -482,21 +482,21 @@ namespace SerialPortFileTransfer
         {
             try
             {
-                byte[] data1 = new byte[serialPort.BytesToRead];
-                if (data1.Length > 0)
+                byte[] receivedBytes = new byte[serialPort.BytesToRead];
+                if (receivedBytes.Length > 0)
                 {
                     Thread.Sleep(iSleepTime);
-                    serialPort.Read(data1, 0, data1.Length);
+                    serialPort.Read(receivedBytes, 0, receivedBytes.Length);
 
                     // a 2-byte read is the end marker only once the collected BinaryFormatter stream is whole (its last record, MessageEnd, is 0x0B)
-                    if (data1.Length == 2 && objlstFileCollection.Count > 0 && objlstFileCollection[objlstFileCollection.Count - 1] == 0x0B)
+                    if (receivedBytes.Length == 2 && objlstFileCollection.Count > 0 && objlstFileCollection[objlstFileCollection.Count - 1] == 0x0B)
                     {
                         WriteMethod(objlstFileCollection.ToArray());
                         objlstFileCollection.Clear();
                     }
                     else
                     {
-                        objlstFileCollection.AddRange(data1);
+                        objlstFileCollection.AddRange(receivedBytes);
                     }
 
                 }
@@ -508,7 +508,7 @@ namespace SerialPortFileTransfer
                 SerialPortReceiver.Utility.Log.SaveLog(ex.Message, "SaveFileToLocation", SerialPortReceiver.Utility.Log.LogMessageType.Error);
             }
         }
-        public  void WriteLog(string strFileName)
+        public  void WriteLog(string strMessage)
         {
            try
            {
@@ -517,7 +517,7 @@ namespace SerialPortFileTransfer
                    return;
                 ServiceHelper.SetApplicationCulture();
                 using (System.IO.StreamWriter w = System.IO.File.AppendText(System.IO.Path.Combine(Application.StartupPath, "LogFile.txt")))
-                w.WriteLine(DateTime.Now.ToString("dd/MMM/yyyy h:mm:ss tt") + "   -   " + strFileName);
+                w.WriteLine(DateTime.Now.ToString("dd/MMM/yyyy h:mm:ss tt") + "   -   " + strMessage);
            }
            catch(Exception ex)
            {
